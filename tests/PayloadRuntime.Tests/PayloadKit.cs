@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Text.Json;
+using Quadessa.PayloadRuntime;
+
+namespace Quadessa.PayloadRuntime.Tests
+{
+    /// <summary>
+    /// Builds signed payload folders and archives in a temp folder, signed with a test seed whose
+    /// public key the tests pass through the code's publicKeyOverride parameters.
+    /// </summary>
+    internal static class PayloadKit
+    {
+        public static readonly byte[] Seed = new byte[32];
+        public static readonly byte[] OtherSeed = CreateSeed(7);
+        public static readonly byte[] PublicKey = PayloadEd25519.GetPublicKey(Seed);
+
+        private static byte[] CreateSeed(byte fill)
+        {
+            var seed = new byte[32];
+            Array.Fill(seed, fill);
+            return seed;
+        }
+
+        public static string NewTempDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "payload-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Writes App.dll (any bytes) and a payload.json signed over the canonical message.</summary>
+        public static string WritePayload(string dir, string version, string minHostVersion = "1.0.0", string platform = "windows", byte[]? seed = null, string dllFileName = "App.dll")
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "App.dll"), "payload " + version);
+            var sha = PayloadRuntimeHost.ComputeFileSha256Hex(Path.Combine(dir, "App.dll"));
+            var message = PayloadRuntimeHost.BuildCanonicalSigningMessage(platform, version, minHostVersion, dllFileName, sha);
+            var manifest = new
+            {
+                platform,
+                version,
+                minHostVersion,
+                dllFileName,
+                sha256 = sha,
+                signature = Convert.ToBase64String(PayloadEd25519.Sign(message, seed ?? Seed))
+            };
+            File.WriteAllText(Path.Combine(dir, "payload.json"), JsonSerializer.Serialize(manifest));
+            return dir;
+        }
+
+        /// <summary>Zips a signed payload folder with its files at the archive's root.</summary>
+        public static string WriteArchive(string version, byte[]? seed = null)
+        {
+            var source = WritePayload(NewTempDir(), version, seed: seed);
+            var zip = Path.Combine(NewTempDir(), version + ".zip");
+            ZipFile.CreateFromDirectory(source, zip);
+            return zip;
+        }
+
+        public static ActivePayloadPointer? Active(string root) => PayloadRuntimeHost.TryReadActivePointer(root);
+    }
+}
