@@ -18,7 +18,7 @@ namespace Quadessa.PayloadRuntime.Tests
         {
             var root = PayloadKit.NewTempDir();
             // minHostVersion 1.0.0 is met by the test assembly, the host here; only the key refuses it.
-            PayloadRuntimeHost.InstallPayloadArchive(PayloadKit.WriteArchive("1.0.0"), "windows", "1.0.0", null, root, PayloadKit.PublicKey);
+            PayloadKit.Install(PayloadKit.WriteArchive("1.0.0"), root);
             AppContext.SetData(PayloadRuntimeHost.PayloadRootDirDataKey, root);
             try
             {

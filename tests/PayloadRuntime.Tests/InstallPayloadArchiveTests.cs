@@ -7,9 +7,6 @@ namespace Quadessa.PayloadRuntime.Tests
 {
     public class InstallPayloadArchiveTests
     {
-        private static void Install(string zip, string root, string? expectedSha = null) =>
-            PayloadRuntimeHost.InstallPayloadArchive(zip, "windows", "1.0.0", expectedSha, root, PayloadKit.PublicKey);
-
         private static string Snapshot(string root) =>
             string.Join("|", Directory.GetFileSystemEntries(root).Select(Path.GetFileName).Order()) + File.ReadAllText(Path.Combine(root, "active.json"));
 
@@ -18,12 +15,12 @@ namespace Quadessa.PayloadRuntime.Tests
         {
             var root = PayloadKit.NewTempDir();
 
-            Install(PayloadKit.WriteArchive("2.0.0"), root);
+            PayloadKit.Install(PayloadKit.WriteArchive("2.0.0"), root);
             Assert.True(File.Exists(Path.Combine(root, "2.0.0", "App.dll")));
-            Assert.Equal("2.0.0", PayloadKit.Active(root)!.Version);
+            Assert.Equal("2.0.0", PayloadRuntimeHost.TryReadActivePointer(root)!.Version);
 
-            Install(PayloadKit.WriteArchive("2.1.0"), root);
-            var active = PayloadKit.Active(root)!;
+            PayloadKit.Install(PayloadKit.WriteArchive("2.1.0"), root);
+            var active = PayloadRuntimeHost.TryReadActivePointer(root)!;
             Assert.Equal("2.1.0", active.Version);
             Assert.Equal("2.0.0", active.PreviousVersion);
         }
@@ -32,11 +29,11 @@ namespace Quadessa.PayloadRuntime.Tests
         public void RejectedArchivesLeaveTheInstalledStateAsItWas()
         {
             var root = PayloadKit.NewTempDir();
-            Install(PayloadKit.WriteArchive("2.0.0"), root);
+            PayloadKit.Install(PayloadKit.WriteArchive("2.0.0"), root);
             var before = Snapshot(root);
 
-            Assert.Throws<InvalidDataException>(() => Install(PayloadKit.WriteArchive("2.1.0"), root, expectedSha: new string('0', 64)));
-            var ex = Assert.Throws<InvalidDataException>(() => Install(PayloadKit.WriteArchive("2.2.0", PayloadKit.OtherSeed), root));
+            Assert.Throws<InvalidDataException>(() => PayloadKit.Install(PayloadKit.WriteArchive("2.1.0"), root, expectedSha: new string('0', 64)));
+            var ex = Assert.Throws<InvalidDataException>(() => PayloadKit.Install(PayloadKit.WriteArchive("2.2.0", PayloadKit.OtherSeed), root));
             Assert.Contains("signature verification failed", ex.Message, StringComparison.Ordinal);
 
             Assert.Equal(before, Snapshot(root));

@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text.Json;
-using Quadessa.PayloadRuntime;
 
 namespace Quadessa.PayloadRuntime.Tests
 {
@@ -13,15 +13,8 @@ namespace Quadessa.PayloadRuntime.Tests
     internal static class PayloadKit
     {
         public static readonly byte[] Seed = new byte[32];
-        public static readonly byte[] OtherSeed = CreateSeed(7);
+        public static readonly byte[] OtherSeed = Enumerable.Repeat((byte)7, 32).ToArray();
         public static readonly byte[] PublicKey = PayloadEd25519.GetPublicKey(Seed);
-
-        private static byte[] CreateSeed(byte fill)
-        {
-            var seed = new byte[32];
-            Array.Fill(seed, fill);
-            return seed;
-        }
 
         public static string NewTempDir()
         {
@@ -31,15 +24,15 @@ namespace Quadessa.PayloadRuntime.Tests
         }
 
         /// <summary>Writes App.dll (any bytes) and a payload.json signed over the canonical message.</summary>
-        public static string WritePayload(string dir, string version, string minHostVersion = "1.0.0", string platform = "windows", byte[]? seed = null, string dllFileName = "App.dll")
+        public static string WritePayload(string dir, string version, string minHostVersion = "1.0.0", byte[]? seed = null, string dllFileName = "App.dll")
         {
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "App.dll"), "payload " + version);
             var sha = PayloadRuntimeHost.ComputeFileSha256Hex(Path.Combine(dir, "App.dll"));
-            var message = PayloadRuntimeHost.BuildCanonicalSigningMessage(platform, version, minHostVersion, dllFileName, sha);
+            var message = PayloadRuntimeHost.BuildCanonicalSigningMessage("windows", version, minHostVersion, dllFileName, sha);
             var manifest = new
             {
-                platform,
+                platform = "windows",
                 version,
                 minHostVersion,
                 dllFileName,
@@ -59,6 +52,8 @@ namespace Quadessa.PayloadRuntime.Tests
             return zip;
         }
 
-        public static ActivePayloadPointer? Active(string root) => PayloadRuntimeHost.TryReadActivePointer(root);
+        /// <summary>Installs an archive for windows as a 1.0.0 host, checked with the test key.</summary>
+        public static void Install(string zip, string root, string? expectedSha = null) =>
+            PayloadRuntimeHost.InstallPayloadArchive(zip, "windows", "1.0.0", expectedSha, root, PublicKey);
     }
 }

@@ -15,7 +15,7 @@ namespace Quadessa.PayloadRuntime.Tests
         {
             var root = PayloadKit.NewTempDir();
             foreach (var version in versions)
-                PayloadRuntimeHost.InstallPayloadArchive(PayloadKit.WriteArchive(version), "windows", "1.0.0", null, root, PayloadKit.PublicKey);
+                PayloadKit.Install(PayloadKit.WriteArchive(version), root);
             return root;
         }
 
@@ -39,7 +39,7 @@ namespace Quadessa.PayloadRuntime.Tests
             var (_, desc) = Resolve(root);
 
             Assert.Equal("2.0.0", desc.Version);
-            Assert.Equal("2.0.0", PayloadKit.Active(root)!.Version);
+            Assert.Equal("2.0.0", PayloadRuntimeHost.TryReadActivePointer(root)!.Version);
         }
 
         [Fact]
@@ -52,8 +52,8 @@ namespace Quadessa.PayloadRuntime.Tests
 
             Assert.Equal("1.0.0", desc.Version);
             // The old pointer was deleted first, so the baseline's pointer has no previous version.
-            Assert.Equal("1.0.0", PayloadKit.Active(root)!.Version);
-            Assert.Equal(string.Empty, PayloadKit.Active(root)!.PreviousVersion);
+            Assert.Equal("1.0.0", PayloadRuntimeHost.TryReadActivePointer(root)!.Version);
+            Assert.Equal(string.Empty, PayloadRuntimeHost.TryReadActivePointer(root)!.PreviousVersion);
             Assert.False(Directory.Exists(Path.Combine(root, "2.0.0")));
         }
 
