@@ -75,7 +75,7 @@ namespace Quadessa.PayloadRuntime
         {
             // A host version published through AppContext wins over every other source.
             if (AppContext.GetData(HostVersionDataKey) is string hostVersion && !string.IsNullOrWhiteSpace(hostVersion))
-                return NormalizeThreePartVersion(hostVersion)!;
+                return NormalizeThreePartVersion(hostVersion);
 
             try
             {
@@ -88,13 +88,13 @@ namespace Quadessa.PayloadRuntime
                     if (name.StartsWith("Quadessa", StringComparison.OrdinalIgnoreCase) || name.Equals("Desky", StringComparison.OrdinalIgnoreCase))
                     {
                         var info = FileVersionInfo.GetVersionInfo(p);
-                        if (!string.IsNullOrWhiteSpace(info.FileVersion)) return NormalizeThreePartVersion(info.FileVersion)!;
+                        if (!string.IsNullOrWhiteSpace(info.FileVersion)) return NormalizeThreePartVersion(info.FileVersion);
                     }
                 }
             }
             catch { }
 
-            return GetAssemblyThreePartVersion(fallbackAssembly, "1.5.0")!;
+            return GetAssemblyThreePartVersion(fallbackAssembly, "1.5.0");
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Quadessa.PayloadRuntime
             return new Version(0, 0, 0);
         }
 
-        public static string? NormalizeThreePartVersion(string? versionStr)
+        public static string NormalizeThreePartVersion(string? versionStr)
         {
             var v = ParseVersionSafe(versionStr);
             return $"{v.Major}.{v.Minor}.{v.Build}";
@@ -125,7 +125,7 @@ namespace Quadessa.PayloadRuntime
         {
             // An AppContext override applies to every platform. Any unrecognized platform string
             // gets the Linux-style path.
-            if (AppContext.GetData(PayloadRootDirDataKey) is string root && !string.IsNullOrWhiteSpace(root)) return root!;
+            if (AppContext.GetData(PayloadRootDirDataKey) is string root && !string.IsNullOrWhiteSpace(root)) return root;
 
             var p = (platform ?? string.Empty).Trim().ToLowerInvariant();
             if (p == PlatformWindows)
@@ -210,11 +210,11 @@ namespace Quadessa.PayloadRuntime
                 return false;
             }
 
-            PayloadDescriptor desc;
+            PayloadDescriptor? desc;
             try
             {
                 var json = File.ReadAllText(metaPath, Encoding.UTF8);
-                desc = JsonSerializer.Deserialize<PayloadDescriptor>(json, JsonReadOpts!)!;
+                desc = JsonSerializer.Deserialize<PayloadDescriptor>(json, JsonReadOpts);
             }
             catch (Exception ex)
             {
@@ -245,7 +245,7 @@ namespace Quadessa.PayloadRuntime
 
             // A missing minHostVersion defaults to "1.5.0". The same default must be used when
             // signing.
-            var minHost = string.IsNullOrWhiteSpace(desc.MinHostVersion) ? "1.5.0" : desc.MinHostVersion!;
+            var minHost = string.IsNullOrWhiteSpace(desc.MinHostVersion) ? "1.5.0" : desc.MinHostVersion;
             if (CompareVersions(currentHostVersion, minHost) < 0)
             {
                 error = $"Host v{currentHostVersion} is older than required minHostVersion v{minHost}.";
@@ -258,7 +258,7 @@ namespace Quadessa.PayloadRuntime
                 return false;
             }
 
-            var dllPath = Path.Combine(versionDir, desc.DllFileName!.Trim());
+            var dllPath = Path.Combine(versionDir, desc.DllFileName.Trim());
             if (!File.Exists(dllPath))
             {
                 error = $"Missing payload assembly '{desc.DllFileName}'.";
@@ -266,7 +266,7 @@ namespace Quadessa.PayloadRuntime
             }
 
             // Only the length is checked here. Non-hex text fails at the hash comparison below.
-            if (string.IsNullOrWhiteSpace(desc.Sha256) || desc.Sha256!.Trim().Length != 64)
+            if (string.IsNullOrWhiteSpace(desc.Sha256) || desc.Sha256.Trim().Length != 64)
             {
                 error = "Missing or invalid SHA-256 in payload.json.";
                 return false;
@@ -353,7 +353,7 @@ namespace Quadessa.PayloadRuntime
             byte[]? publicKeyOverride = null,
             bool? enforceAuthenticodeOverride = null)
         {
-            var root = string.IsNullOrWhiteSpace(payloadRootOverride) ? GetDefaultPayloadRoot(expectedPlatform!) : payloadRootOverride!;
+            var root = string.IsNullOrWhiteSpace(payloadRootOverride) ? GetDefaultPayloadRoot(expectedPlatform) : payloadRootOverride;
             Directory.CreateDirectory(root);
 
             var staging = Path.Combine(root, $".staging-{Guid.NewGuid():N}");
@@ -372,13 +372,13 @@ namespace Quadessa.PayloadRuntime
                     var metaOut = Path.Combine(staging, "payload.json");
                     payloadEntry.ExtractToFile(metaOut, overwrite: true);
 
-                    var draft = JsonSerializer.Deserialize<PayloadDescriptor>(File.ReadAllText(metaOut, Encoding.UTF8), JsonReadOpts!)
+                    var draft = JsonSerializer.Deserialize<PayloadDescriptor>(File.ReadAllText(metaOut, Encoding.UTF8), JsonReadOpts)
                         ?? throw new InvalidDataException("Invalid payload.json in archive.");
 
                     if (!IsSafeSimpleFileName(draft.DllFileName))
                         throw new InvalidDataException($"Unsafe dllFileName '{draft.DllFileName}' in payload.json.");
 
-                    var dllName = draft.DllFileName!.Trim();
+                    var dllName = draft.DllFileName.Trim();
                     // The DLL must also sit at the archive root, under exactly the manifest's
                     // name, ignoring case. Other entries are never extracted.
                     var dllEntry = zip.Entries.FirstOrDefault(e => string.Equals(e.FullName.Replace('\\', '/'), dllName, StringComparison.OrdinalIgnoreCase))
@@ -390,17 +390,17 @@ namespace Quadessa.PayloadRuntime
                 // The archive's manifest and DLL are verified inside staging before anything
                 // touches a version directory or active.json. A rejected archive therefore leaves
                 // the installed state unchanged.
-                if (!VerifyPayloadDirectory(staging, expectedPlatform!, currentHostVersion, out payload, out _, out var ver, publicKeyOverride, enforceAuthenticodeOverride) || payload == null)
+                if (!VerifyPayloadDirectory(staging, expectedPlatform, currentHostVersion, out payload, out _, out var ver, publicKeyOverride, enforceAuthenticodeOverride) || payload == null)
                     throw new InvalidDataException($"Payload verification rejected archive: {ver}");
 
-                var normalizedVersion = NormalizeThreePartVersion(payload.Version)!;
+                var normalizedVersion = NormalizeThreePartVersion(payload.Version);
                 var finalDir = Path.Combine(root, normalizedVersion);
 
                 // An existing directory with the same version is kept when it verifies and has the
                 // same hash. Otherwise it is replaced by the staged copy.
                 if (Directory.Exists(finalDir))
                 {
-                    if (!VerifyPayloadDirectory(finalDir, expectedPlatform!, currentHostVersion, out var existing, out _, out _, publicKeyOverride, enforceAuthenticodeOverride) ||
+                    if (!VerifyPayloadDirectory(finalDir, expectedPlatform, currentHostVersion, out var existing, out _, out _, publicKeyOverride, enforceAuthenticodeOverride) ||
                         existing == null || !string.Equals(existing.Sha256, payload.Sha256, StringComparison.OrdinalIgnoreCase))
                     {
                         try
@@ -458,7 +458,7 @@ namespace Quadessa.PayloadRuntime
                 // having no active payload.
                 var ptr = Path.Combine(payloadRoot, "active.json");
                 if (!File.Exists(ptr)) return null;
-                return JsonSerializer.Deserialize<ActivePayloadPointer>(File.ReadAllText(ptr, Encoding.UTF8), JsonReadOpts!);
+                return JsonSerializer.Deserialize<ActivePayloadPointer>(File.ReadAllText(ptr, Encoding.UTF8), JsonReadOpts);
             }
             catch { return null; }
         }
@@ -474,7 +474,7 @@ namespace Quadessa.PayloadRuntime
             var finalPath = Path.Combine(payloadRoot, "active.json");
             var tmpPath = Path.Combine(payloadRoot, $".active-{Guid.NewGuid():N}.tmp");
             // The trailing newline is cosmetic. Readers deserialize the file as a whole.
-            var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(pointer, JsonWriteOpts!) + "\n");
+            var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(pointer, JsonWriteOpts) + "\n");
             File.WriteAllBytes(tmpPath, bytes);
             File.Move(tmpPath, finalPath, overwrite: true);
         }
@@ -491,8 +491,8 @@ namespace Quadessa.PayloadRuntime
             byte[]? publicKeyOverride = null,
             bool? enforceAuthenticodeOverride = null)
         {
-            var hostVer = GetAssemblyThreePartVersion(hostAssembly, "1.5.0")!;
-            var payloadRoot = string.IsNullOrWhiteSpace(payloadRootOverride) ? GetDefaultPayloadRoot(expectedPlatform!) : payloadRootOverride!;
+            var hostVer = GetAssemblyThreePartVersion(hostAssembly, "1.5.0");
+            var payloadRoot = string.IsNullOrWhiteSpace(payloadRootOverride) ? GetDefaultPayloadRoot(expectedPlatform) : payloadRootOverride;
             Directory.CreateDirectory(payloadRoot);
 
             var tryActive = true;
@@ -518,8 +518,8 @@ namespace Quadessa.PayloadRuntime
                     // version falls through to the previous entry or to the embedded baseline.
                     if (!string.IsNullOrWhiteSpace(active.Version) && CompareVersions(active.Version, hostVer) >= 0)
                     {
-                        var activeDir = Path.Combine(payloadRoot, NormalizeThreePartVersion(active.Version)!);
-                        if (VerifyPayloadDirectory(activeDir, expectedPlatform!, hostVer, out var actDesc, out var actDll, out _, publicKeyOverride, enforceAuthenticodeOverride) && actDesc != null)
+                        var activeDir = Path.Combine(payloadRoot, NormalizeThreePartVersion(active.Version));
+                        if (VerifyPayloadDirectory(activeDir, expectedPlatform, hostVer, out var actDesc, out var actDll, out _, publicKeyOverride, enforceAuthenticodeOverride) && actDesc != null)
                         {
                             PruneOldPayloads(payloadRoot, active.Version, active.PreviousVersion, hostVer);
                             return (actDll, actDesc);
@@ -531,12 +531,12 @@ namespace Quadessa.PayloadRuntime
                     // so the next start goes straight to it.
                     if (!string.IsNullOrWhiteSpace(active.PreviousVersion) && CompareVersions(active.PreviousVersion, hostVer) >= 0)
                     {
-                        var prevDir = Path.Combine(payloadRoot, NormalizeThreePartVersion(active.PreviousVersion)!);
-                        if (VerifyPayloadDirectory(prevDir, expectedPlatform!, hostVer, out var prevDesc, out var prevDll, out _, publicKeyOverride, enforceAuthenticodeOverride) && prevDesc != null)
+                        var prevDir = Path.Combine(payloadRoot, NormalizeThreePartVersion(active.PreviousVersion));
+                        if (VerifyPayloadDirectory(prevDir, expectedPlatform, hostVer, out var prevDesc, out var prevDll, out _, publicKeyOverride, enforceAuthenticodeOverride) && prevDesc != null)
                         {
                             WriteActivePointerAtomically(payloadRoot, new ActivePayloadPointer
                             {
-                                Version = NormalizeThreePartVersion(prevDesc.Version)!,
+                                Version = NormalizeThreePartVersion(prevDesc.Version),
                                 PreviousVersion = hostVer,
                                 UpdatedAtUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)
                             });
@@ -553,12 +553,12 @@ namespace Quadessa.PayloadRuntime
             if (baseline == null)
                 throw new InvalidOperationException($"No valid installed payload found in '{payloadRoot}' and host is missing embedded '{EmbeddedBaselineResourceName}'.");
 
-            var installed = InstallPayloadStream(baseline, expectedPlatform!, hostVer, payloadRoot, publicKeyOverride, enforceAuthenticodeOverride);
-            var baseVer = NormalizeThreePartVersion(installed.Version)!;
+            var installed = InstallPayloadStream(baseline, expectedPlatform, hostVer, payloadRoot, publicKeyOverride, enforceAuthenticodeOverride);
+            var baseVer = NormalizeThreePartVersion(installed.Version);
             // The installed directory is verified a second time before it is returned. Install
             // verification ran in staging, and this check confirms the final path that will
             // actually be loaded.
-            if (!VerifyPayloadDirectory(Path.Combine(payloadRoot, baseVer), expectedPlatform!, hostVer, out var baseDesc, out var baseDll, out var baseErr, publicKeyOverride, enforceAuthenticodeOverride) || baseDesc == null)
+            if (!VerifyPayloadDirectory(Path.Combine(payloadRoot, baseVer), expectedPlatform, hostVer, out var baseDesc, out var baseDll, out var baseErr, publicKeyOverride, enforceAuthenticodeOverride) || baseDesc == null)
                 throw new InvalidDataException("Embedded baseline payload failed verification: " + baseErr);
 
             // The baseline becomes the only kept version besides the host version's directory.
@@ -578,9 +578,9 @@ namespace Quadessa.PayloadRuntime
             {
                 if (!Directory.Exists(payloadRoot)) return;
                 var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                if (!string.IsNullOrWhiteSpace(activeVersion)) keep.Add(NormalizeThreePartVersion(activeVersion)!);
-                if (!string.IsNullOrWhiteSpace(previousVersion)) keep.Add(NormalizeThreePartVersion(previousVersion)!);
-                if (!string.IsNullOrWhiteSpace(baselineVersion)) keep.Add(NormalizeThreePartVersion(baselineVersion)!);
+                if (!string.IsNullOrWhiteSpace(activeVersion)) keep.Add(NormalizeThreePartVersion(activeVersion));
+                if (!string.IsNullOrWhiteSpace(previousVersion)) keep.Add(NormalizeThreePartVersion(previousVersion));
+                if (!string.IsNullOrWhiteSpace(baselineVersion)) keep.Add(NormalizeThreePartVersion(baselineVersion));
 
                 foreach (var dir in Directory.GetDirectories(payloadRoot))
                 {
@@ -608,15 +608,15 @@ namespace Quadessa.PayloadRuntime
 
         public static int RunHost(Assembly hostAssembly, string expectedPlatform, string entryTypeName, string entryMethodName, string[] args)
         {
-            var hostVer = GetAssemblyThreePartVersion(hostAssembly, "1.5.0")!;
-            var root = GetDefaultPayloadRoot(expectedPlatform!);
-            var (dllPath, desc) = ResolveBestVerifiedPayload(hostAssembly, expectedPlatform!, args, root);
+            var hostVer = GetAssemblyThreePartVersion(hostAssembly, "1.5.0");
+            var root = GetDefaultPayloadRoot(expectedPlatform);
+            var (dllPath, desc) = ResolveBestVerifiedPayload(hostAssembly, expectedPlatform, args, root);
 
             // These values are set after resolution succeeds. IsHostManagedProcess and
             // GetCurrentHostVersion in the loaded payload read them.
             AppContext.SetData(HostVersionDataKey, hostVer);
             AppContext.SetData(BundledPayloadVersionDataKey, hostVer);
-            AppContext.SetData(ActivePayloadVersionDataKey, NormalizeThreePartVersion(desc.Version)!);
+            AppContext.SetData(ActivePayloadVersionDataKey, NormalizeThreePartVersion(desc.Version));
             AppContext.SetData(ActivePayloadPathDataKey, dllPath);
             AppContext.SetData(PayloadRootDirDataKey, root);
 
@@ -629,8 +629,8 @@ namespace Quadessa.PayloadRuntime
             {
                 // A load failure forces the baseline path, exactly as if --reset-payload had been
                 // passed. A second failure propagates to the caller.
-                var (cleanDll, cleanDesc) = ResolveBestVerifiedPayload(hostAssembly, expectedPlatform!, new[] { "--reset-payload" }, root);
-                AppContext.SetData(ActivePayloadVersionDataKey, NormalizeThreePartVersion(cleanDesc.Version)!);
+                var (cleanDll, cleanDesc) = ResolveBestVerifiedPayload(hostAssembly, expectedPlatform, new[] { "--reset-payload" }, root);
+                AppContext.SetData(ActivePayloadVersionDataKey, NormalizeThreePartVersion(cleanDesc.Version));
                 AppContext.SetData(ActivePayloadPathDataKey, cleanDll);
                 payloadAssembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(cleanDll);
             }
@@ -669,15 +669,15 @@ namespace Quadessa.PayloadRuntime
             string? fallbackReleaseDate,
             string[]? fallbackReleaseNotes)
         {
-            var cur = NormalizeThreePartVersion(currentPayloadVersion)!;
-            var host = NormalizeThreePartVersion(currentHostVersion)!;
+            var cur = NormalizeThreePartVersion(currentPayloadVersion);
+            var host = NormalizeThreePartVersion(currentHostVersion);
 
             // A payload entry is only considered when it has both a version and a URL. Otherwise
             // the decision is made by installer version alone.
             if (platformPayload != null && !string.IsNullOrWhiteSpace(platformPayload.Version) && !string.IsNullOrWhiteSpace(platformPayload.Url))
             {
-                var nv = NormalizeThreePartVersion(platformPayload.Version)!;
-                var minHost = string.IsNullOrWhiteSpace(platformPayload.MinHostVersion) ? "1.5.0" : NormalizeThreePartVersion(platformPayload.MinHostVersion)!;
+                var nv = NormalizeThreePartVersion(platformPayload.Version);
+                var minHost = string.IsNullOrWhiteSpace(platformPayload.MinHostVersion) ? "1.5.0" : NormalizeThreePartVersion(platformPayload.MinHostVersion);
                 var newer = CompareVersions(nv, cur) > 0;
                 // Hot-swap requires the host to be managed and at least minHostVersion. When that
                 // fails, a newer payload can still be announced below, but only as a
@@ -697,7 +697,7 @@ namespace Quadessa.PayloadRuntime
                     };
                 }
 
-                var full = !string.IsNullOrWhiteSpace(platformVersionField) ? NormalizeThreePartVersion(platformVersionField)! : NormalizeThreePartVersion(topLevelInstallerVersion)!;
+                var full = !string.IsNullOrWhiteSpace(platformVersionField) ? NormalizeThreePartVersion(platformVersionField) : NormalizeThreePartVersion(topLevelInstallerVersion);
                 // The newest of the payload and full versions is compared with the current
                 // version. For example, payload 2.1.0 against full 2.0.0 gives 2.1.0. If even that
                 // is not newer, no update is reported.
@@ -718,7 +718,7 @@ namespace Quadessa.PayloadRuntime
 
             // Reached when there is no usable payload entry, or when the payload path reported
             // something newer but could not hot-swap.
-            var fullLatest = !string.IsNullOrWhiteSpace(platformVersionField) ? NormalizeThreePartVersion(platformVersionField)! : NormalizeThreePartVersion(topLevelInstallerVersion)!;
+            var fullLatest = !string.IsNullOrWhiteSpace(platformVersionField) ? NormalizeThreePartVersion(platformVersionField) : NormalizeThreePartVersion(topLevelInstallerVersion);
             var fullNewer = CompareVersions(fullLatest, cur) > 0;
             return new ResolvedUpdatePlan
             {
