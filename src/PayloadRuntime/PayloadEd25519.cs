@@ -203,8 +203,8 @@ internal static class PayloadEd25519
         var nonceKey = new byte[32 + message.Length];
         Buffer.BlockCopy(sk, 32, nonceKey, 0, 32);
         message.CopyTo(nonceKey.AsSpan(32));
-        var defBuf = SHA512.HashData(nonceKey);
-        var rRaw = new BigInteger(defBuf, isUnsigned: true, isBigEndian: false);
+        var nonceHash = SHA512.HashData(nonceKey);
+        var rRaw = new BigInteger(nonceHash, isUnsigned: true, isBigEndian: false);
         // Reducing the 512-bit hash mod L gives a nonce in [0, L) with only a negligible bias.
         var r = Mod(rRaw, L);
         var R = ScalarMult(BasePoint, r);

@@ -155,9 +155,9 @@ namespace Quadessa.PayloadRuntime
             // 12 through 43. Input shorter than 32 bytes throws.
             if (raw.Length > 32)
             {
-                var head = new byte[32];
-                Buffer.BlockCopy(raw, raw.Length - 32, head, 0, 32);
-                return head;
+                var key = new byte[32];
+                Buffer.BlockCopy(raw, raw.Length - 32, key, 0, 32);
+                return key;
             }
             throw new InvalidDataException("Invalid Ed25519 payload public key length.");
         }
@@ -390,8 +390,8 @@ namespace Quadessa.PayloadRuntime
                 // The archive's manifest and DLL are verified inside staging before anything
                 // touches a version directory or active.json. A rejected archive therefore leaves
                 // the installed state unchanged.
-                if (!VerifyPayloadDirectory(staging, expectedPlatform, currentHostVersion, out payload, out _, out var ver, publicKeyOverride, enforceAuthenticodeOverride) || payload == null)
-                    throw new InvalidDataException($"Payload verification rejected archive: {ver}");
+                if (!VerifyPayloadDirectory(staging, expectedPlatform, currentHostVersion, out payload, out _, out var error, publicKeyOverride, enforceAuthenticodeOverride) || payload == null)
+                    throw new InvalidDataException($"Payload verification rejected archive: {error}");
 
                 var normalizedVersion = NormalizeThreePartVersion(payload.Version);
                 var finalDir = Path.Combine(root, normalizedVersion);
@@ -482,7 +482,7 @@ namespace Quadessa.PayloadRuntime
         /// <summary>
         /// Newest-version arbitration at startup: valid installed payloads always win versus embedded baseline when host is current enough.
         /// </summary>
-        public static (string PayloadDir, PayloadDescriptor Payload) ResolveBestVerifiedPayload(
+        public static (string DllPath, PayloadDescriptor Payload) ResolveBestVerifiedPayload(
             Assembly hostAssembly,
             string expectedPlatform,
             string[]? args,

@@ -8,7 +8,7 @@ namespace Quadessa.PayloadRuntime.Tests
     public class ResolveBestVerifiedPayloadTests
     {
         // The test assembly is the host here; its version is 1.0.0.
-        private static (string PayloadDir, PayloadDescriptor Payload) Resolve(string root, string[]? args = null, Stream? baseline = null) =>
+        private static (string DllPath, PayloadDescriptor Payload) Resolve(string root, string[]? args = null, Stream? baseline = null) =>
             PayloadRuntimeHost.ResolveBestVerifiedPayload(typeof(ResolveBestVerifiedPayloadTests).Assembly, "windows", args ?? Array.Empty<string>(), root, baseline, PayloadKit.PublicKey);
 
         private static string InstallAll(params string[] versions)
