@@ -1,10 +1,6 @@
 using System;
 using System.IO;
-using System.Reflection;
-using System.Runtime;
 using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Text.Json;
 using System.Windows;
 
 namespace Quadessa.Host.Win
@@ -26,7 +22,7 @@ namespace Quadessa.Host.Win
                 // A null argument array is passed on as empty.
                 return PayloadRuntime.PayloadRuntimeHost.RunHost(
                     typeof(Program).Assembly,
-                    "windows",
+                    PayloadRuntime.PayloadRuntimeHost.PlatformWindows,
                     "Desky.PayloadEntry",
                     "Run",
                     args ?? Array.Empty<string>());
@@ -55,7 +51,7 @@ namespace Quadessa.Host.Win
                 // code 1 must still be returned.
                 try
                 {
-                    System.Windows.MessageBox.Show(
+                    MessageBox.Show(
                         "Quadessa could not start its runtime payload:\n\n"
                         + ex.Message,
                         "Quadessa Startup Error",
