@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Numerics;
 using System.Security.Cryptography;
 
@@ -14,19 +15,19 @@ internal static class PayloadEd25519
     // Curve25519 field prime p = 2^255 − 19, group order L, and curve constant d.
     private static readonly BigInteger P = (BigInteger.One << 255) - 19;
     private static readonly BigInteger L = (BigInteger.One << 252) +
-        BigInteger.Parse("27742317777372353535851937790883648493", System.Globalization.CultureInfo.InvariantCulture);
+        BigInteger.Parse("27742317777372353535851937790883648493", CultureInfo.InvariantCulture);
     /// <summary>
     /// d = −121665/121666 mod p, so that the curve is −x² + y² = 1 + d·x²·y².
     /// </summary>
     private static readonly BigInteger D = Mod(new BigInteger(-121665) * Inv(new BigInteger(121666)), P);
-    private static readonly BigInteger SqrtM1 = BigInteger.Parse("19681161376707505956807079304988542015446066515923890162744021073123829784752", System.Globalization.CultureInfo.InvariantCulture);
+    private static readonly BigInteger SqrtM1 = BigInteger.Parse("19681161376707505956807079304988542015446066515923890162744021073123829784752", CultureInfo.InvariantCulture);
 
     /// <summary>Extended coordinates (X:Y:Z:T) — x = X/Z, y = Y/Z, T = X·Y/Z.</summary>
     private readonly record struct ExtPoint(BigInteger X, BigInteger Y, BigInteger Z, BigInteger T);
 
     private static readonly ExtPoint Neutral = new(BigInteger.Zero, BigInteger.One, BigInteger.One, BigInteger.Zero);
-    private static readonly BigInteger Bx = BigInteger.Parse("15112221349535400772501151409588531511454012693041857206046113283949847762202", System.Globalization.CultureInfo.InvariantCulture);
-    private static readonly BigInteger By = BigInteger.Parse("46316835694926478169428394003475163141307993866256225615783033603165251855960", System.Globalization.CultureInfo.InvariantCulture);
+    private static readonly BigInteger Bx = BigInteger.Parse("15112221349535400772501151409588531511454012693041857206046113283949847762202", CultureInfo.InvariantCulture);
+    private static readonly BigInteger By = BigInteger.Parse("46316835694926478169428394003475163141307993866256225615783033603165251855960", CultureInfo.InvariantCulture);
     /// <summary>
     /// T = x·y because Z = 1.
     /// </summary>
@@ -174,7 +175,7 @@ internal static class PayloadEd25519
             throw new ArgumentException("Ed25519 private seed must be 32 bytes.", nameof(privateSeed32));
         }
 
-        var sk = System.Security.Cryptography.SHA512.HashData(privateSeed32);
+        var sk = SHA512.HashData(privateSeed32);
         // Clamping clears the low three bits, making the scalar a multiple of the cofactor 8,
         // clears bit 255, and sets bit 254, so every key has the same top bit.
         sk[0] &= 0xF8;
